@@ -115,12 +115,12 @@ namespace Telterex.Nexus
             }
         }
 
-        private void RegisterMessage(object o, string sMethod)
+        private void RegisterMessage(object o, string sMethod, string sMethodName)
         {
             try
             {
                 IncomingMessageDescriptor oDescriptor = new IncomingMessageDescriptor();
-                oDescriptor.Init(o, sMethod);
+                oDescriptor.Init(o, sMethodName);
 
                 Type oType = o.GetType();
 
@@ -209,9 +209,7 @@ namespace Telterex.Nexus
                 {
                     NexusMessageAttribute attribute = (NexusMessageAttribute)aAttributes[0];
                     // An empty attribute name falls back to the method name.
-                    // IncomingMessageDescriptor looks the method up by this same string, so a
-                    // custom MessageName must also match an actual method name.
-                    this.RegisterMessage(o, string.IsNullOrEmpty(attribute.MessageName) ? method.Name : attribute.MessageName);
+                    this.RegisterMessage(o, string.IsNullOrEmpty(attribute.MessageName) ? method.Name : attribute.MessageName, method.Name);
                 }
             }
         }

@@ -88,6 +88,7 @@ namespace Telterex.Nexus
         public Game()
         {
             m_Process.Exited += new EventHandler(this.GameExited);
+            m_Process.EnableRaisingEvents = true;
             // Default arguments. Setting Arguments replaces them.
             m_Process.StartInfo.Arguments = "-Nexus";
 
