@@ -38,6 +38,7 @@ namespace Telterex.Nexus.Tests
                     GameSession.Pump(() => oFrames.Count == 2);
                 }
                 oListener.Stop();
+                GameSession.Wait(1000);
 
                 Assert.Equal(new byte[] { 1, 2, 3 }, oFrames[0]);
                 Assert.Equal(new byte[] { 9 }, oFrames[1]);

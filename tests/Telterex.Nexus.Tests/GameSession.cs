@@ -67,6 +67,16 @@ namespace Telterex.Nexus.Tests
             }
         }
 
+        /// <summary>
+        /// Pumps for a while. Under Mono an Invoke still queued when its form is disposed waits
+        /// for ever, so a session pumps once more before it disposes its form.
+        /// </summary>
+        public static void Wait(int iMilliseconds)
+        {
+            Stopwatch oWatch = Stopwatch.StartNew();
+            Pump(() => oWatch.ElapsedMilliseconds > iMilliseconds);
+        }
+
         public void Launch()
         {
             Assert.True(this.Nexus.Launch());
@@ -91,6 +101,7 @@ namespace Telterex.Nexus.Tests
         public void Dispose()
         {
             this.Nexus.Shutdown();
+            Wait(1000);
             this.m_tmrCloseBoxes.Dispose();
             this.Form.Dispose();
         }

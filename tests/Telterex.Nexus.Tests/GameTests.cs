@@ -24,8 +24,7 @@ namespace Telterex.Nexus.Tests
 
                 oSession.Nexus.Shutdown();
                 Assert.False(oSession.Nexus.Running);
-                Stopwatch oWatch = Stopwatch.StartNew();
-                GameSession.Pump(() => oWatch.ElapsedMilliseconds > 1000);
+                GameSession.Wait(1000);
                 Assert.False(bCrashed);
             }
         }
