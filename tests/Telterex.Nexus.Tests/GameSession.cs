@@ -36,7 +36,7 @@ namespace Telterex.Nexus.Tests
             this.m_tmrCloseBoxes.Interval = 200;
             this.m_tmrCloseBoxes.Tick += (s, e) =>
             {
-                foreach (Form oForm in new List<Form>(Application.OpenForms.Cast<Form>()))
+                foreach (Form oForm in Application.OpenForms.Cast<Form>().ToList())
                 {
                     if (oForm != this.Form)
                     {
