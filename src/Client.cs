@@ -73,9 +73,7 @@ namespace Telterex.Nexus
             oMessageWriter.Write(this.ID);
             oMessageWriter.Write(this.ModeType.Name);
 
-            // GetBuffer returns the whole backing array, which can be longer than the bytes
-            // written. Any trailing zero padding is sent as part of the message.
-            this.Framework.Connection.SendMessage(oMemStream.GetBuffer());
+            this.Framework.Connection.SendMessage(oMemStream.ToArray());
 
             // Valid is set here, before the game replies, so sends made before the reply still
             // pass the Valid check.
@@ -109,7 +107,7 @@ namespace Telterex.Nexus
                 MessageWriter oMessageWriter = new MessageWriter(oMemStream);
                 oMessageWriter.Write((ushort)65534);
                 oMessageWriter.Write(this.ID);
-                this.Framework.Connection.SendMessage(oMemStream.GetBuffer());
+                this.Framework.Connection.SendMessage(oMemStream.ToArray());
 
                 this.Valid = false;
             }
@@ -400,7 +398,7 @@ namespace Telterex.Nexus
                 {
                     throw new Exception("Message type \"" + sMessageName + "\" was not found.");
                 }
-                this.Framework.Connection.SendMessage(oMemStream.GetBuffer());
+                this.Framework.Connection.SendMessage(oMemStream.ToArray());
             }
             catch (Exception e)
             {
@@ -428,7 +426,7 @@ namespace Telterex.Nexus
                 {
                     throw new Exception("Message type \"" + sMessageName + "\" was not found.");
                 }
-                this.Framework.Connection.SendMessage(oMemStream.GetBuffer());
+                this.Framework.Connection.SendMessage(oMemStream.ToArray());
             }
             catch (Exception e)
             {

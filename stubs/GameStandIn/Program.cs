@@ -58,7 +58,8 @@ namespace Telterex.Nexus.GameStandIn
         }
 
         /// <summary>
-        /// Answers the frames of one connection, a ushort length and then the payload, until it closes.
+        /// Answers the frames of one connection, a ushort length and then the payload, until it closes
+        /// or a frame holds more than its message.
         /// </summary>
         private static void Serve(NetworkStream oStream)
         {
@@ -70,8 +71,13 @@ namespace Telterex.Nexus.GameStandIn
                 while (true)
                 {
                     MemoryStream oReply = new MemoryStream();
-                    if (Answer(new MessageReader(oReader.ReadBytes(oReader.ReadUInt16())), new MessageWriter(oReply)))
+                    MessageReader oFrame = new MessageReader(oReader.ReadBytes(oReader.ReadUInt16()));
+                    if (Answer(oFrame, new MessageWriter(oReply)))
                     {
+                        if (oFrame.BaseStream.Position != oFrame.BaseStream.Length)
+                        {
+                            throw new InvalidDataException("The frame is longer than its message.");
+                        }
                         oWriter.Write((ushort)oReply.Length);
                         oWriter.Write(oReply.ToArray());
                     }
@@ -84,8 +90,7 @@ namespace Telterex.Nexus.GameStandIn
         }
 
         /// <summary>
-        /// Writes the reply to one frame; false when there is none. Bytes after a message's values
-        /// are ignored.
+        /// Writes the reply to one frame; false when there is none.
         /// </summary>
         private static bool Answer(MessageReader oFrame, MessageWriter oReply)
         {
