@@ -181,9 +181,15 @@ namespace Telterex.Nexus
                 // RegisterMessages runs before utility.Init, so handlers already exist if Init
                 // sends messages that get a reply.
                 m_sUtilityBeingInited = sUtilName;
-                this.RegisterMessages(utility);
-                utility.Init(this);
-                m_sUtilityBeingInited = null;
+                try
+                {
+                    this.RegisterMessages(utility);
+                    utility.Init(this);
+                }
+                finally
+                {
+                    m_sUtilityBeingInited = null;
+                }
             }
             else
             {
