@@ -90,8 +90,7 @@ namespace Telterex.Nexus
             {
                 if (e.BytesTransferred == 0)
                 {
-                    // Zero bytes read on success means the peer closed the connection. Socket
-                    // errors stop listening without reporting a lost connection.
+                    // Zero bytes read on success means the peer closed the connection.
                     this.SafeInvoke(this.OnConnectionLostDelegate);
                 }
                 else
@@ -101,6 +100,11 @@ namespace Telterex.Nexus
                     // completion callback.
                     this.SafeInvoke(m_ListenForMessagesDelegate);
                 }
+            }
+            else
+            {
+                // A socket error, such as a reset, loses the connection too.
+                this.SafeInvoke(this.OnConnectionLostDelegate);
             }
         }
 

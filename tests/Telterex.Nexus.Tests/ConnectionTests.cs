@@ -14,7 +14,7 @@ namespace Telterex.Nexus.Tests
     public class ConnectionTests
     {
         [Fact]
-        public void SplitFramesAreDeliveredWholeAndInOrder()
+        public void SplitFramesAreDeliveredWholeAndInOrderUntilAReset()
         {
             using (Form oForm = new Form())
             {
@@ -36,7 +36,10 @@ namespace Telterex.Nexus.Tests
                         Application.DoEvents();
                     }
                     GameSession.Pump(() => oFrames.Count == 2);
+                    // Closed with a reset: the connection is lost all the same and connects again.
+                    oPeer.LingerState = new LingerOption(true, 0);
                 }
+                GameSession.Pump(() => oListener.Pending());
                 oListener.Stop();
                 GameSession.Wait(1000);
 
