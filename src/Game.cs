@@ -174,7 +174,7 @@ namespace Telterex.Nexus
                         m_tmrStatusUpdate.Enabled = true;
                         return true;
                     }
-                    else
+                    else if (!String.IsNullOrEmpty(this.BackgroundProcessName))
                     {
                         File.Delete(m_sRunningExecutable);
                     }
