@@ -28,14 +28,14 @@ namespace Telterex.Nexus
         public event NexusFramework.ModeCreatedHandler ModeCreated;
 
         private HashSet<string> m_NameCollisionMap = new HashSet<string>();
-        private List<INexusUtility> m_Utitilities = new List<INexusUtility>();
+        private List<INexusUtility> m_Utilities = new List<INexusUtility>();
         private Dictionary<string, OutgoingMessageDescriptor> m_OutgoingMessageMap = new Dictionary<string, OutgoingMessageDescriptor>();
         private Dictionary<string, IncomingMessageDescriptor> m_IncomingMessageMap = new Dictionary<string, IncomingMessageDescriptor>();
         /// <summary>
         /// Keyed by utility type name, then by handler name. Incoming messages for a utility carry
         /// the utility name first, then the handler name.
         /// </summary>
-        private Dictionary<string, Dictionary<string, IncomingMessageDescriptor>> m_UtilitiyMessageMap = new Dictionary<string, Dictionary<string, IncomingMessageDescriptor>>();
+        private Dictionary<string, Dictionary<string, IncomingMessageDescriptor>> m_UtilityMessageMap = new Dictionary<string, Dictionary<string, IncomingMessageDescriptor>>();
         private bool m_bHasInited = false;
         /// <summary>
         /// Non-null only while AddUtility is registering one utility, so RegisterMessage files
@@ -89,16 +89,16 @@ namespace Telterex.Nexus
 
             this.Mode = null;
 
-            foreach (INexusUtility oUtility in this.m_Utitilities)
+            foreach (INexusUtility oUtility in this.m_Utilities)
             {
                 oUtility.Shutdown();
             }
-            this.m_Utitilities.Clear();
+            this.m_Utilities.Clear();
 
             this.m_NameCollisionMap.Clear();
             this.m_OutgoingMessageMap.Clear();
             this.m_IncomingMessageMap.Clear();
-            this.m_UtilitiyMessageMap.Clear();
+            this.m_UtilityMessageMap.Clear();
 
             // Tells the game to drop this client: 65534, then the ID. The maps are cleared first,
             // so nothing received afterwards can reach a handler.
@@ -128,7 +128,7 @@ namespace Telterex.Nexus
                 if (this.m_sUtilityBeingInited != null)
                 {
                     Dictionary<string, IncomingMessageDescriptor> oMap =
-                        this.m_UtilitiyMessageMap[this.m_sUtilityBeingInited];
+                        this.m_UtilityMessageMap[this.m_sUtilityBeingInited];
 
                     if (oMap.ContainsKey(sMethod))
                     {
@@ -175,8 +175,8 @@ namespace Telterex.Nexus
 
                 INexusUtility utility = (INexusUtility)Activator.CreateInstance(utilityType);
 
-                this.m_Utitilities.Add(utility);
-                this.m_UtilitiyMessageMap[sUtilName] = new Dictionary<string, IncomingMessageDescriptor>();
+                this.m_Utilities.Add(utility);
+                this.m_UtilityMessageMap[sUtilName] = new Dictionary<string, IncomingMessageDescriptor>();
 
                 // RegisterMessages runs before utility.Init, so handlers already exist if Init
                 // sends messages that get a reply.
@@ -347,7 +347,7 @@ namespace Telterex.Nexus
 
                 // When the name is not a mode handler, it is tried as a utility name, followed by
                 // a second string naming the utility's handler.
-                if (this.m_UtilitiyMessageMap.TryGetValue(sMessage, out oMap))
+                if (this.m_UtilityMessageMap.TryGetValue(sMessage, out oMap))
                 {
                     string sUtilMsg = message.ReadString();
                     if (oMap.TryGetValue(sUtilMsg, out oDescriptor))
