@@ -103,14 +103,12 @@ namespace Telterex.Nexus
             // Tells the game to drop this client: 65534, then the ID. The maps are cleared first,
             // so nothing received afterwards can reach a handler.
             MemoryStream oMemStream = new MemoryStream();
-            {
-                MessageWriter oMessageWriter = new MessageWriter(oMemStream);
-                oMessageWriter.Write((ushort)65534);
-                oMessageWriter.Write(this.ID);
-                this.Framework.Connection.SendMessage(oMemStream.ToArray());
+            MessageWriter oMessageWriter = new MessageWriter(oMemStream);
+            oMessageWriter.Write((ushort)65534);
+            oMessageWriter.Write(this.ID);
+            this.Framework.Connection.SendMessage(oMemStream.ToArray());
 
-                this.Valid = false;
-            }
+            this.Valid = false;
         }
 
         private void RegisterMessage(object o, string sMethod, string sMethodName)
@@ -119,8 +117,6 @@ namespace Telterex.Nexus
             {
                 IncomingMessageDescriptor oDescriptor = new IncomingMessageDescriptor();
                 oDescriptor.Init(o, sMethodName);
-
-                Type oType = o.GetType();
 
                 // Utility handlers are unique only within their own utility. Mode handlers share
                 // m_NameCollisionMap with utility names, so neither can shadow the other in
@@ -255,7 +251,7 @@ namespace Telterex.Nexus
                 // The count is the number of message definitions the game offers. 65535 instead
                 // marks a failure and is followed by a reason string.
                 ushort uiCount = message.ReadUInt16();
-                if (uiCount != (ushort)65535)
+                if (uiCount != 65535)
                 {
                     for (ushort ui = 0; ui < uiCount; ++ui)
                     {
