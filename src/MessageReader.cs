@@ -55,10 +55,10 @@ namespace Telterex.Nexus
             {
                 throw new EndOfStreamException("Array length " + count + " exceeds the remaining message data.");
             }
-            Array arr = Array.CreateInstance(t, (long)count);
+            Array arr = Array.CreateInstance(t, count);
             for(uint i=0;i<count;++i)
             {
-                arr.SetValue(this.Read(t), (long)i);
+                arr.SetValue(this.Read(t), i);
             }
             return arr;
         }
